@@ -108,7 +108,7 @@ static class Setup
         Panel head = new Panel { Dock = DockStyle.Top, Height = 74, BackColor = Color.FromArgb(39, 67, 144) };
         PictureBox logo = new PictureBox { Image = f.Icon.ToBitmap(), SizeMode = PictureBoxSizeMode.Zoom, Left = 18, Top = 13, Width = 48, Height = 48 };
         Label b = new Label { Text = heading, ForeColor = Color.White, Font = new Font("Segoe UI Semibold", 14f), Left = 78, Top = 12, AutoSize = true };
-        Label sub = new Label { Text = "Lets priviTia run lab devices on this computer, only after you click Allow.", ForeColor = Color.FromArgb(214, 225, 250), Left = 80, Top = 42, Width = 560, Height = 22 };
+        Label sub = new Label { Text = Cfg.Description, ForeColor = Color.FromArgb(214, 225, 250), Left = 80, Top = 42, Width = 560, Height = 22 };
         head.Controls.AddRange(new Control[] { logo, b, sub });
         body = new Panel { Left = 18, Top = 86, Width = 630, Height = 405 };
         back = new Button { Text = "< Back", Left = 346, Top = 506, Width = 96, Height = 32 };
@@ -253,7 +253,7 @@ static class Setup
         // One tab-separated line is written per acceptance: UTC time, product, version, licence
         // hash, account and machine. A failed write is ignored, so logging never stops the
         // install.
-        try { File.AppendAllText(Path.Combine(diskPath, "agreements.log"), DateTime.UtcNow.ToString("o") + "\t" + "priviTia Helper" + "\t" + Assembly.GetExecutingAssembly().GetName().Version + "\tEULA sha256 " + Sha256(eula) + "\tuser " + Environment.UserDomainName + "\\" + Environment.UserName + "\tmachine " + Environment.MachineName + "\r\n"); } catch { }
+        try { File.AppendAllText(Path.Combine(diskPath, "agreements.log"), DateTime.UtcNow.ToString("o") + "\t" + Cfg.Product + "\t" + Assembly.GetExecutingAssembly().GetName().Version + "\tEULA sha256 " + Sha256(eula) + "\tuser " + Environment.UserDomainName + "\\" + Environment.UserName + "\tmachine " + Environment.MachineName + "\r\n"); } catch { }
 
         if (Desktop)
         {
@@ -281,7 +281,7 @@ static class Setup
     static int RunScript(string eula, string argline, Dictionary<string, string> env, bool installing, string dir)
     {
         Directory.CreateDirectory(dir);
-        string script = Path.Combine(dir, @"install-helper.ps1");
+        string script = Path.Combine(dir, Cfg.ScriptName);
         // Written with a byte order mark because Windows PowerShell reads BOM-less scripts in the
         // ANSI code page, which would garble non-ASCII text.
         File.WriteAllText(script, Res("install.ps1"), new UTF8Encoding(true));
@@ -308,7 +308,7 @@ static class Setup
 
         {
         // The installer shows a progress window of its own from here.
-        try { using (Process p = Process.Start(psi)) { p.WaitForExit(); if (p.ExitCode == 0) MessageBox.Show(installing ? "priviTia Helper is installed.\n\nGo back to the priviTia lab page. Nothing is lent until you click Allow." : "priviTia Helper is removed.", "priviTia Helper Setup", MessageBoxButtons.OK, MessageBoxIcon.Information); else MessageBox.Show((installing ? "Setup did not finish (code " : "Removal did not finish (code ") + p.ExitCode + ").\n\n" + (installing ? "Run it again - it carries on where it stopped. " : "It stopped part-way; run it again to finish. Your labs are only ever deleted after they were saved, or when you chose not to keep them. ") + "Help: https://privitia.example/download", "priviTia Helper Setup", MessageBoxButtons.OK, MessageBoxIcon.Warning); return p.ExitCode; } }
+        try { using (Process p = Process.Start(psi)) { p.WaitForExit(); if (p.ExitCode == 0) MessageBox.Show(installing ? "priviTia Helper is installed.\n\n" + Cfg.Done : "priviTia Helper is removed.", "priviTia Helper Setup", MessageBoxButtons.OK, MessageBoxIcon.Information); else MessageBox.Show((installing ? "Setup did not finish (code " : "Removal did not finish (code ") + p.ExitCode + ").\n\n" + (installing ? "Run it again - it carries on where it stopped. " : "It stopped part-way; run it again to finish. Your labs are only ever deleted after they were saved, or when you chose not to keep them. ") + "Help: https://privitia.example/download", "priviTia Helper Setup", MessageBoxButtons.OK, MessageBoxIcon.Warning); return p.ExitCode; } }
         catch (Exception e) { MessageBox.Show("Could not start the installer: " + e.Message, "priviTia Helper Setup", MessageBoxButtons.OK, MessageBoxIcon.Error); return 1; }
         }
     }
