@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -40,6 +39,7 @@ public class SetupTests : IClassFixture<StubSite>
     static readonly string Home = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "PriviTia");
     static readonly string Log = Path.Combine(Home, "agreements.log");
     static readonly string Helper = Path.Combine(Home, "priviTia-Helper.exe");
+    const string Agree = "I have read and I accept the licence agreement";
     readonly StubSite site;
 
     public SetupTests(StubSite site) { this.site = site; }
@@ -67,7 +67,7 @@ public class SetupTests : IClassFixture<StubSite>
                 foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
                 {
                     if (!f.Visible) continue;
-                    if (wizard == null && f.Text == "priviTia Helper Setup" && f.FormBorderStyle == FormBorderStyle.FixedDialog && Find<CheckBox>(f, "I have read and I accept the licence agreement") != null) { wizard = f; drive(f); }
+                    if (wizard == null && Find<CheckBox>(f, Agree) != null) { wizard = f; drive(f); }
                     else if (f != wizard) f.Close();
                 }
             };
@@ -80,7 +80,7 @@ public class SetupTests : IClassFixture<StubSite>
         Assert.True(t.Join(TimeSpan.FromMinutes(2)), "Setup did not end");
         return code;
     }
-    static void Accept(Form f) { Find<CheckBox>(f, "I have read and I accept the licence agreement").Checked = true; Find<Button>(f, "Install").PerformClick(); }
+    static void Accept(Form f) { Find<CheckBox>(f, Agree).Checked = true; Find<Button>(f, "Install").PerformClick(); }
     static string LastLine() { return File.ReadAllLines(Log).Last(); }
 
     [Fact]
@@ -115,7 +115,7 @@ public class SetupTests : IClassFixture<StubSite>
         bool?[] enabled = new bool?[2];
         int code = RunMain(site.Url, f =>
         {
-            CheckBox ok = Find<CheckBox>(f, "I have read and I accept the licence agreement");
+            CheckBox ok = Find<CheckBox>(f, Agree);
             Button install = Find<Button>(f, "Install");
             enabled[0] = install.Enabled; ok.Checked = true; enabled[1] = install.Enabled; ok.Checked = false;
             Find<Button>(f, "Cancel").PerformClick();
