@@ -8,6 +8,7 @@ using System.Security.Cryptography;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using System.Text;
+using System.Text.RegularExpressions;
 
 static class Setup
 {
@@ -61,10 +62,11 @@ static class Setup
     static string Q(string p) { return "\"" + Clean(p) + "\""; }
     /// <summary>
     /// Empty arguments and ones holding a space, tab or quote are wrapped in quotes, with inner
-    /// quotes escaped by a backslash. For example, `my lab` becomes `"my lab"` and an empty
-    /// argument becomes `""`. All other arguments pass unchanged.
+    /// quotes escaped by a backslash and the backslashes before a quote or the end doubled, so they
+    /// stay literal. For example, `my lab` becomes `"my lab"`, `D:\my labs\` becomes
+    /// `"D:\my labs\\"` and an empty argument becomes `""`. All other arguments pass unchanged.
     /// </summary>
-    static string JoinArgs(string[] a) { List<string> o = new List<string>(); foreach (string s in a) o.Add(s.Length == 0 || s.IndexOfAny(new char[] { ' ', '\t', '"' }) >= 0 ? "\"" + s.Replace("\"", "\\\"") + "\"" : s); return string.Join(" ", o.ToArray()); }
+    static string JoinArgs(string[] a) { List<string> o = new List<string>(); foreach (string s in a) o.Add(s.Length == 0 || s.IndexOfAny(new char[] { ' ', '\t', '"' }) >= 0 ? "\"" + Regex.Replace(Regex.Replace(s, @"(\\*)""", @"$1$1\"""), @"(\\+)\z", "$1$1") + "\"" : s); return string.Join(" ", o.ToArray()); }
     static string FreeOn(string p)
     {
         // Converts bytes to GB by dividing by 2^30, so 53687091200 bytes shows as "50 GB free on
