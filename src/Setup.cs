@@ -368,6 +368,7 @@ static class Setup
         // Remove stays enabled when deleting; when keeping, it needs a local backup folder.
         bk.TextChanged += delegate { free.Text = FreeOn(bk.Text); next2.Enabled = del.Checked || LocalFolder(bk.Text); };
         del.CheckedChanged += delegate { next2.Enabled = del.Checked || LocalFolder(bk.Text); };
+        next2.Enabled = del.Checked || LocalFolder(bk.Text);
         bb.Click += delegate { string s = Browse(bk.Text, "Folder to keep your labs and images in"); if (s != null) bk.Text = s; };
         body.Controls.AddRange(new Control[] { keep, bk, bb, del, wslOff });
         // Deleting needs a second confirmation. Answering No leaves the dialog open.
