@@ -16,7 +16,7 @@ static class Setup
     static string ProgramData { get { return Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData); } }
     // The folder priviTia is already installed in, else the folder around its
     // registered disk, else one under ProgramData.
-    static string Home2
+    static string InstallDir
     {
         get
         {
@@ -160,7 +160,7 @@ static class Setup
             Panel p2 = page();
             Text(p2, "Where should priviTia be installed?", 0, 22).Font = new Font("Segoe UI Semibold", 11f);
             Text(p2, "Everything priviTia keeps goes in this folder and runs from it: its Linux disk (your labs, the devices' disks and, unless you choose otherwise on the next page, your images), the program and its logs. It grows as you add images, so pick a drive with room - at least 10 GB free is a good start.", 30, 64);
-            diskBox = new TextBox { Left = 0, Top = 104, Width = 520, Text = Home2 };
+            diskBox = new TextBox { Left = 0, Top = 104, Width = 520, Text = InstallDir };
             Button browse = new Button { Text = "Browse...", Left = 528, Top = 102, Width = 100, Height = 28 };
             Label free2 = Text(p2, "", 136, 22); free2.ForeColor = Color.FromArgb(80, 90, 110);
             diskBox.TextChanged += delegate { free2.Text = FreeOn(diskBox.Text); };
@@ -229,7 +229,7 @@ static class Setup
             next.Enabled = can;
             // Only the last page shows the summary, and it is rebuilt every time that page is
             // shown, so it reflects edits made on earlier pages.
-            if (Desktop && at == 4) summary.Text = "Installed in:  " + (existing != null ? Home2 : Clean(diskBox.Text))
+            if (Desktop && at == 4) summary.Text = "Installed in:  " + (existing != null ? InstallDir : Clean(diskBox.Text))
                 + "\r\npriviTia's disk:  " + (existing ?? Path.Combine(Clean(diskBox.Text), "wsl"))
                 + "\r\n\r\nImages:  " + (imgIn.Checked ? "inside priviTia's disk" : Clean(imgBox.Text))
                 + "\r\n\r\nDesktop shortcut:  " + (icon.Checked ? "yes" : "no") + "\r\nOpen when done:  " + (open.Checked ? "yes" : "no") + "\r\nVyOS:  " + (vyos.Checked ? "yes" : "no");
@@ -247,7 +247,7 @@ static class Setup
         // The disk is the one the controller will install on when this is a
         // fresh install; a repair is told nothing and finds the real one.
         string diskPath = !Desktop ? Path.Combine(ProgramData, "PriviTia")
-            : (existing != null ? Home2 : Clean(diskBox.Text));
+            : (existing != null ? InstallDir : Clean(diskBox.Text));
         string argline = "";
         Dictionary<string, string> env = new Dictionary<string, string>();
         // The folder must exist before the agreement log is appended to it.
@@ -323,7 +323,7 @@ static class Setup
         string me = Path.GetFullPath(Application.ExecutablePath);
         // Runs from a temp copy so the exe inside the install folder is not held open while that
         // folder is removed.
-        if (me.StartsWith(Home2, StringComparison.OrdinalIgnoreCase))
+        if (me.StartsWith(InstallDir, StringComparison.OrdinalIgnoreCase))
         {
             try
             {
