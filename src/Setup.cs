@@ -340,9 +340,9 @@ static class Setup
         // the script.
         if (Array.IndexOf(args, "--quiet") >= 0) return RunScript(eula, "-Uninstall -Quiet", new Dictionary<string, string>(), false, Path.GetTempPath());
 
-        Panel body; Button back, next2, cancel;
-        Form f = Frame("Remove priviTia Desktop", out body, out back, out next2, out cancel);
-        back.Visible = false; next2.Text = "Remove";
+        Panel body; Button back, remove, cancel;
+        Form f = Frame("Remove priviTia Desktop", out body, out back, out remove, out cancel);
+        back.Visible = false; remove.Text = "Remove";
         string disk = ExistingDisk();
         // Sums the sizes of the .vhdx files for display only. On an error the partial total is
         // kept, and 0 hides the size.
@@ -366,13 +366,13 @@ static class Setup
         CheckBox wslOff = new CheckBox { Text = "Also switch WSL off (priviTia switched it on, and nothing else uses it). Windows restarts once.", Left = 0, Top = 232, Width = 628, Height = 40, Visible = last };
         keep.CheckedChanged += delegate { bk.Enabled = bb.Enabled = keep.Checked; };
         // Remove stays enabled when deleting; when keeping, it needs a local backup folder.
-        bk.TextChanged += delegate { free.Text = FreeOn(bk.Text); next2.Enabled = del.Checked || LocalFolder(bk.Text); };
-        del.CheckedChanged += delegate { next2.Enabled = del.Checked || LocalFolder(bk.Text); };
-        next2.Enabled = del.Checked || LocalFolder(bk.Text);
+        bk.TextChanged += delegate { free.Text = FreeOn(bk.Text); remove.Enabled = del.Checked || LocalFolder(bk.Text); };
+        del.CheckedChanged += delegate { remove.Enabled = del.Checked || LocalFolder(bk.Text); };
+        remove.Enabled = del.Checked || LocalFolder(bk.Text);
         bb.Click += delegate { string s = Browse(bk.Text, "Folder to keep your labs and images in"); if (s != null) bk.Text = s; };
         body.Controls.AddRange(new Control[] { keep, bk, bb, del, wslOff });
         // Deleting needs a second confirmation. Answering No leaves the dialog open.
-        next2.Click += delegate { if (del.Checked && MessageBox.Show("Delete your labs and images for good?", "Remove priviTia Desktop", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return; f.DialogResult = DialogResult.OK; f.Close(); };
+        remove.Click += delegate { if (del.Checked && MessageBox.Show("Delete your labs and images for good?", "Remove priviTia Desktop", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return; f.DialogResult = DialogResult.OK; f.Close(); };
         if (f.ShowDialog() != DialogResult.OK) return 2;
         // For example: `-Uninstall -Quiet -KeepData yes -BackupDir "C:\Users\x\Documents\priviTia
         // Backup" -OffWsl no`.
