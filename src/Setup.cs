@@ -72,13 +72,13 @@ static class Setup
         // Converts bytes to GB by dividing by 2^30, so 53687091200 bytes shows as "50 GB free on
         // D:". Any error, such as an unparsable path, gives an empty string, which blanks the
         // label.
-        try { DriveInfo d0 = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(Clean(p)))); if (!d0.IsReady) return "That drive is not ready."; if (d0.DriveType != DriveType.Fixed) return "Choose a folder on a local drive (not a USB stick or a network drive)."; return string.Format("{0:0.#} GB free on {1}", d0.AvailableFreeSpace / 1073741824.0, d0.Name.TrimEnd('\\')); } catch { return ""; }
+        try { DriveInfo drive = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(Clean(p)))); if (!drive.IsReady) return "That drive is not ready."; if (drive.DriveType != DriveType.Fixed) return "Choose a folder on a local drive (not a USB stick or a network drive)."; return string.Format("{0:0.#} GB free on {1}", drive.AvailableFreeSpace / 1073741824.0, drive.Name.TrimEnd('\\')); } catch { return ""; }
     }
     /// <summary>
     /// Accepts only rooted, non-UNC paths on a ready fixed drive. Relative paths, network shares,
     /// removable drives and bad input all give false, which keeps Next or Remove disabled.
     /// </summary>
-    static bool LocalFolder(string p) { try { p = Clean(p); if (!Path.IsPathRooted(p) || p.StartsWith("\\\\")) return false; DriveInfo d0 = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(p))); return d0.IsReady && d0.DriveType == DriveType.Fixed; } catch { return false; } }
+    static bool LocalFolder(string p) { try { p = Clean(p); if (!Path.IsPathRooted(p) || p.StartsWith("\\\\")) return false; DriveInfo drive = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(p))); return drive.IsReady && drive.DriveType == DriveType.Fixed; } catch { return false; } }
     static string ExistingDisk()
     {
         // The first registered distribution named PriviTia wins. Its BasePath may carry the `\\?\`
