@@ -109,9 +109,9 @@ static class Setup
         Form f = new Form { Text = "priviTia Helper Setup", Width = 680, Height = 600, StartPosition = FormStartPosition.CenterScreen, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false, Font = new Font("Segoe UI", 9.5f), Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath), BackColor = Color.White };
         Panel head = new Panel { Dock = DockStyle.Top, Height = 74, BackColor = Color.FromArgb(39, 67, 144) };
         PictureBox logo = new PictureBox { Image = f.Icon.ToBitmap(), SizeMode = PictureBoxSizeMode.Zoom, Left = 18, Top = 13, Width = 48, Height = 48 };
-        Label b = new Label { Text = heading, ForeColor = Color.White, Font = new Font("Segoe UI Semibold", 14f), Left = 78, Top = 12, AutoSize = true };
+        Label title = new Label { Text = heading, ForeColor = Color.White, Font = new Font("Segoe UI Semibold", 14f), Left = 78, Top = 12, AutoSize = true };
         Label sub = new Label { Text = Cfg.Description, ForeColor = Color.FromArgb(214, 225, 250), Left = 80, Top = 42, Width = 560, Height = 22 };
-        head.Controls.AddRange(new Control[] { logo, b, sub });
+        head.Controls.AddRange(new Control[] { logo, title, sub });
         body = new Panel { Left = 18, Top = 86, Width = 630, Height = 405 };
         back = new Button { Text = "< Back", Left = 346, Top = 506, Width = 96, Height = 32 };
         next = new Button { Text = "Next >", Left = 452, Top = 506, Width = 96, Height = 32 };
