@@ -59,7 +59,7 @@ static class Setup
     /// so nothing lands at a drive root: ` "D:\" ` becomes `D:`, which becomes `D:\priviTia`.
     /// </summary>
     static string Clean(string p) { p = (p ?? "").Trim().Replace("\"", "").TrimEnd('\\'); if (p.Length == 2 && p[1] == ':') p = p + "\\priviTia"; return p; }
-    static string Q(string p) { return "\"" + Clean(p) + "\""; }
+    static string Quote(string p) { return "\"" + Clean(p) + "\""; }
     /// <summary>
     /// Empty arguments and ones holding a space, tab or quote are wrapped in quotes, with inner
     /// quotes escaped by a backslash and the backslashes before a quote or the end doubled, so they
@@ -261,8 +261,8 @@ static class Setup
         {
             // Only a fresh install names the folder; a repair leaves the script to find the
             // existing one.
-            if (existing == null) argline += " -InstallDir " + Q(diskBox.Text);
-            if (imgOut.Checked) argline += " -ImagesDir " + Q(imgBox.Text);
+            if (existing == null) argline += " -InstallDir " + Quote(diskBox.Text);
+            if (imgOut.Checked) argline += " -ImagesDir " + Quote(imgBox.Text);
             if (!icon.Checked) argline += " -NoDesktopIcon";
             if (!open.Checked) argline += " -NoOpen";
             if (vyos.Checked) argline += " -WithVyos";
@@ -376,7 +376,7 @@ static class Setup
         if (f.ShowDialog() != DialogResult.OK) return 2;
         // For example: `-Uninstall -Quiet -KeepData yes -BackupDir "C:\Users\x\Documents\priviTia
         // Backup" -OffWsl no`.
-        string switches = "-Uninstall -Quiet -KeepData " + (keep.Checked ? "yes -BackupDir " + Q(bk.Text) : "no") + " -OffWsl " + (last && wslOff.Checked ? "yes" : "no");
+        string switches = "-Uninstall -Quiet -KeepData " + (keep.Checked ? "yes -BackupDir " + Quote(bk.Text) : "no") + " -OffWsl " + (last && wslOff.Checked ? "yes" : "no");
         return RunScript(eula, switches, new Dictionary<string, string>(), false, Path.GetTempPath());
     }
 }
