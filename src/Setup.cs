@@ -138,7 +138,7 @@ static class Setup
         string existing = Desktop ? ExistingDisk() : null;
         string backup = Path.Combine(BackupDir(), "privitia-desktop-data.tar");
         bool restorable = Desktop && existing == null && File.Exists(backup);
-        CheckBox keepBrought = null;
+        CheckBox bringBack = null;
 
         Button back, next, cancel; Panel body;
         Form f = Frame("priviTia Helper Setup", out body, out back, out next, out cancel);
@@ -208,8 +208,8 @@ static class Setup
             Panel p5 = page();
             Text(p5, "Ready to install", 0, 22).Font = new Font("Segoe UI Semibold", 11f);
             summary = Text(p5, "", 30, 200);
-            keepBrought = new CheckBox { Text = "Bring back the labs and images saved when priviTia was last uninstalled", Left = 0, Top = 240, Width = 628, Checked = true, Visible = restorable };
-            p5.Controls.Add(keepBrought);
+            bringBack = new CheckBox { Text = "Bring back the labs and images saved when priviTia was last uninstalled", Left = 0, Top = 240, Width = 628, Checked = true, Visible = restorable };
+            p5.Controls.Add(bringBack);
             Text(p5, "A window shows what setup is doing. It takes 5 to 15 minutes, most of it downloading.", 280, 40).ForeColor = Color.FromArgb(80, 90, 110);
         }
 
@@ -268,7 +268,7 @@ static class Setup
             if (vyos.Checked) argline += " -WithVyos";
             // Only passed when a saved backup exists and nothing is installed, so the script is
             // never asked to restore over a live disk.
-            if (restorable) argline += " -Restore " + (keepBrought.Checked ? "yes" : "no");
+            if (restorable) argline += " -Restore " + (bringBack.Checked ? "yes" : "no");
             // Keep a private copy of this exact file in the install folder and
             // hand its path to install.ps1.
             try { Directory.CreateDirectory(diskPath); string selfCopy = Path.Combine(diskPath, "priviTia-Desktop-Setup.exe"); if (!string.Equals(Path.GetFullPath(Application.ExecutablePath), selfCopy, StringComparison.OrdinalIgnoreCase)) File.Copy(Application.ExecutablePath, selfCopy, true); env["PRIVITIA_SETUP_EXE"] = selfCopy; } catch { }
