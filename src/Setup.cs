@@ -274,8 +274,7 @@ static class Setup
             try { Directory.CreateDirectory(diskPath); string selfCopy = Path.Combine(diskPath, "priviTia-Desktop-Setup.exe"); if (!string.Equals(Path.GetFullPath(Application.ExecutablePath), selfCopy, StringComparison.OrdinalIgnoreCase)) File.Copy(Application.ExecutablePath, selfCopy, true); env["PRIVITIA_SETUP_EXE"] = selfCopy; } catch { }
         }
         // The user's own arguments come first, followed by the switches built from the wizard.
-        int code = RunScript(eula, JoinArgs(args) + argline, env, true, diskPath);
-        return code;
+        return RunScript(eula, JoinArgs(args) + argline, env, true, diskPath);
     }
 
     // Writes install.ps1 into the given folder, runs it with PowerShell and
