@@ -307,11 +307,9 @@ static class Setup
         // them.
         foreach (KeyValuePair<string, string> e in env) psi.EnvironmentVariables[e.Key] = e.Value;
 
-        {
         // The installer shows a progress window of its own from here.
         try { using (Process p = Process.Start(psi)) { p.WaitForExit(); if (p.ExitCode == 0) MessageBox.Show(installing ? "priviTia Helper is installed.\n\n" + Cfg.Done : "priviTia Helper is removed.", "priviTia Helper Setup", MessageBoxButtons.OK, MessageBoxIcon.Information); else MessageBox.Show((installing ? "Setup did not finish (code " : "Removal did not finish (code ") + p.ExitCode + ").\n\n" + (installing ? "Run it again - it carries on where it stopped. " : "It stopped part-way; run it again to finish. Your labs are only ever deleted after they were saved, or when you chose not to keep them. ") + "Help: https://privitia.example/download", "priviTia Helper Setup", MessageBoxButtons.OK, MessageBoxIcon.Warning); return p.ExitCode; } }
         catch (Exception e) { MessageBox.Show("Could not start the installer: " + e.Message, "priviTia Helper Setup", MessageBoxButtons.OK, MessageBoxIcon.Error); return 1; }
-        }
     }
 
     // Removing: when run from inside the install folder, this copies itself
